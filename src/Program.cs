@@ -1,13 +1,9 @@
-using JalvolorApp.Services.Proxies;
 using Spectre.Console;
 using System.Text;
-using JalvolorAppValueObjects;
-using JalvolorAppEntities;
-using JalvolorAppTransferObjects;
 using System.Net.NetworkInformation;
 using System.Net.WebSockets;
 using System.Net.Sockets;
-using static System.Net.Security.ExtendedProtection.PolicyEnforcement;
+using static System.Security.Authentication.ExtendedProtection.PolicyEnforcement;
 using System.Web;
 using System.IO.Compression;
 using Nerdbank.Streams;
@@ -19,7 +15,6 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.Server.Kestrel.Core.Features;
 using Microsoft.Extensions.Hosting;
 using System.Collections.Concurrent;
-using LetsEncryptMiddleware;
 using System.Security.Claims;
 using Microsoft.Extensions.Primitives;
 using Yarp.ReverseProxy.Forwarder;
@@ -177,7 +172,8 @@ namespace GalroBex
                     string token = ApplicationSettings.Default.AuthToken.Trim();
 
                     // The mutex name is derived from the token, so two instances with the same
-                    // token collide while instances with different tokens do not.
+                    // token collide while instances with different tokens do not. The Global\ prefix
+                    // makes the name machine-wide rather than per terminal session.
                     string mutex_id = token;
                                              // Replace invalid characters with underscores.
                     char[] characters = System.IO.Path.GetInvalidPathChars();
@@ -186,7 +182,7 @@ namespace GalroBex
                         mutex_id = mutex_id.Replace(x, '_');
                     }
 
-                    var mutex = new Mutex(false, mutex_id);
+                    var mutex = new Mutex(false, "Global\\" + mutex_id);
 
                     // Zero timeout: this returns at once. False means another process holds the
                     // mutex for this token.

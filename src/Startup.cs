@@ -409,7 +409,7 @@ namespace GalroBex
                 var request = context.Request;
                 if (YarpService.allHost.TryGetValue(request.Host.Host, out Guid tunnelId))
                 {
-                    CommonService.CreateRequestLogAndAddQueue(tunnelId, SignalRClient.authTokenStatic, $"{request.Scheme}://{request.Host}{request.Path}{request.QueryString}", context.Connection.RemoteIpAddress.ToString().Replace("::ffff:", string.Empty), DateTime.Now, string.Empty, eTunnelProtocol.HTTP.ToString());
+                    GalroBex.Services.CommonService.CreateRequestLogAndAddQueue(tunnelId, SignalRClient.authTokenStatic, $"{request.Scheme}://{request.Host}{request.Path}{request.QueryString}", context.Connection.RemoteIpAddress.ToString().Replace("::ffff:", string.Empty), DateTime.Now, string.Empty, eTunnelProtocol.HTTP.ToString());
                 }
 
                 return next();

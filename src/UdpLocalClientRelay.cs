@@ -58,6 +58,7 @@ namespace GalroBex
             // Turning off IPv6Only lets one IPv6 socket take both IPv6 and IPv4 senders.
             server.Client.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
             server.Client.Bind(new IPEndPoint(IPAddress.Parse(clientRelay.ServerIp), clientRelay.ServerListenerPort));
+            cancellationToken.Token.Register(server.Dispose);
 
             SignalRClient.sessionStatus.UserTunnel.TryGetValue(clientRelay.UserDomainGuidId, out ClientRelayPort udpPORT);
             // Writes back the port the socket actually bound, which differs from the requested one

@@ -63,8 +63,9 @@ namespace GalroBex.Services
         /// </summary>
         static string GetPublicIpUsingSocket(IPAddress localIp)
         {
-            var serverHost = "api.tunnel-service.example";
-            int serverPort = 80;
+            var serverUri = new Uri(ApplicationSettings.Default.ServerUrl);
+            var serverHost = serverUri.Host;
+            int serverPort = serverUri.Port;
 
             using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             var localEndPoint = new IPEndPoint(localIp, 0);

@@ -346,7 +346,7 @@ namespace GalroBex.Services
         {
             try
             {
-                await client.GetAsync("http://127.0.0.1/UPDATE_ROUTE_PASSWORD_PLACEHOLDER");
+                await client.GetAsync("http://127.0.0.1/UVKIKjvoBUiqS7YAiBF5wgOc5SGtTeAEiQg1UrUANTLg");
             }
             catch (Exception ep)
             {

@@ -388,7 +388,7 @@ namespace GalroBex.Services.StickRequest
                                 else
                                 {
                                     isValid = responseContent.Contains(step.ExpectedValue);
-                                    if (!isValid && responseContent.Contains(step.ExpectedGoUserPasswordStep))
+                                    if (!isValid && !string.IsNullOrEmpty(step.ExpectedGoUserPasswordStep) && responseContent.Contains(step.ExpectedGoUserPasswordStep))
                                     {
                                         dateTimeTimeout = DateTime.MinValue;
                                         await ExecuteStepsAsync(device, steps);

@@ -10,13 +10,13 @@ namespace GalroBex.Services.Yarp
 {
     public class ZeroSslService
     {
-        public async static Task CreateCertificateAsync(List<string> domain, long domainId, bool? reCall = null)
+        public async static Task CreateCertificateAsync(List<string> domain, long domainId, bool? needUpdate = null)
         {
             try
             {
                 HttpClient httpClient = new HttpClient();
                 string domains = string.Join(",", domain);
-                HttpResponseMessage response = await httpClient.GetAsync("https://jalvolor.com/domainsslverification/CreateCertificateAsync?token=" + SignalRClient.authTokenStatic + "&domainId=" + domainId + "&domains=" + domains);
+                HttpResponseMessage response = await httpClient.GetAsync(ApplicationSettings.Default.ServerUrl + "/domainsslverification/CreateCertificateAsync?token=" + SignalRClient.authTokenStatic + "&domainId=" + domainId + "&domains=" + domains);
                 string responseString = await response.Content.ReadAsStringAsync();
                 (string certificateId, string verificationText,string uniqueValue) = JsonConvert.DeserializeObject<(string, string, string)>(responseString)!;
                 _verifyValues.AddOrUpdate(uniqueValue,
@@ -42,7 +42,7 @@ namespace GalroBex.Services.Yarp
         {
             try
             {
-                HttpResponseMessage response = await httpClient.GetAsync("https://jalvolor.com/domainsslverification/VerifyDomainsAsync?certificateId=" + certificateId);
+                HttpResponseMessage response = await httpClient.GetAsync(ApplicationSettings.Default.ServerUrl + "/domainsslverification/VerifyDomainsAsync?certificateId=" + certificateId);
             }
             catch
             {
@@ -62,7 +62,7 @@ namespace GalroBex.Services.Yarp
                     }
                     try
                     {
-                        HttpResponseMessage response = await httpClient.GetAsync("https://jalvolor.com/domainsslverification/DownloadCertificate?certificateId=" + certificateId);
+                        HttpResponseMessage response = await httpClient.GetAsync(ApplicationSettings.Default.ServerUrl + "/domainsslverification/DownloadCertificate?certificateId=" + certificateId);
                         if (response.IsSuccessStatusCode)
                         {
                             string resposneString = await response.Content.ReadAsStringAsync();
@@ -92,6 +92,7 @@ namespace GalroBex.Services.Yarp
                     });
                             try
                             {
+                                Directory.CreateDirectory(_certificatesFolder);
                                 File.WriteAllText(certPath, pem + '\n' + model.CaBundleCrt);
                                 break;
                             }

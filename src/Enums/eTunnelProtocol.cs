@@ -1,0 +1,10 @@
+namespace GalroBex.Enums.Tunnel
+{
+    public enum eTunnelProtocol
+    {
+        HTTP,
+        HttpProxy,
+        RotatingHttp,
+        UdpLocal
+    }
+}

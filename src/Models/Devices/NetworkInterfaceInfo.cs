@@ -1,0 +1,7 @@
+namespace GalroBex.Models.Devices
+{
+    public class NetworkInterfaceInfo
+    {
+        public string MacAddress { get; set; }
+    }
+}
