@@ -111,8 +111,9 @@ namespace GalroBex.Tests
                 await echo.SendAsync(Encoding.ASCII.GetBytes("echo:" + Encoding.ASCII.GetString(datagram.Buffer)), datagram.RemoteEndPoint);
             });
             int listenerPort = Net.FreePort();
-            await Net.Command("StartRelay", JsonConvert.SerializeObject(new ClientRelayPort { UserRelayId = "udp-relay", UserDomainGuidId = Guid.NewGuid(), Protocol = eTunnelProtocol.UdpLocal, ServerIp = "::", ServerListenerPort = listenerPort, LocalIp = "127.0.0.1", Port = ((IPEndPoint)echo.Client.LocalEndPoint).Port }));
-            Assert.True(await Net.WaitUntil(() => RelayClientServer.activeRelayServers.ContainsKey("udp-relay")));
+            var relay = new ClientRelayPort { UserRelayId = "udp-relay", UserDomainGuidId = Guid.NewGuid(), Protocol = eTunnelProtocol.UdpLocal, ServerIp = "::", ServerListenerPort = listenerPort, LocalIp = "127.0.0.1", Port = ((IPEndPoint)echo.Client.LocalEndPoint).Port };
+            await Net.Command("StartRelay", JsonConvert.SerializeObject(relay));
+            Assert.True(await Net.WaitUntil(() => SignalRClient.sessionStatus.UserTunnel.TryGetValue(relay.UserDomainGuidId, out var started) && started.TunnelStatus == "OK"));
 
             using var sender = new UdpClient();
             await sender.SendAsync(Encoding.ASCII.GetBytes("ping"), new IPEndPoint(IPAddress.Loopback, listenerPort));
