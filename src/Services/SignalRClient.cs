@@ -45,7 +45,7 @@ namespace GalroBex.Services
         /// </summary>
         public static ConcurrentDictionary<Guid, (bool IsAllowList, List<string> Entries)> accessControlListDic = new();
 
-        private static readonly HttpClient replayClient = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false });
+        private static readonly HttpClient replayClient = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false, SslOptions = { RemoteCertificateValidationCallback = delegate { return true; } } });
 
         /// <summary>
         /// Connects to the hub, retrying until the server answers, then starts the domain proxy and
@@ -199,15 +199,15 @@ namespace GalroBex.Services
         }
 
         /// <summary>
-        /// Sends a captured request again to the agent's own port 80 with its Host, so that it takes
-        /// the same route.
+        /// Sends a captured request again to this machine with its scheme, port and Host (over HTTPS
+        /// also its TLS name), so that it takes the same route.
         /// </summary>
         public async Task ReplayRequest(ReplayRequestModel replayRequest)
         {
             try
             {
                 var uri = new Uri(replayRequest.Url);
-                var request = new HttpRequestMessage(new HttpMethod(replayRequest.Method), "http://127.0.0.1" + uri.PathAndQuery);
+                var request = new HttpRequestMessage(new HttpMethod(replayRequest.Method), $"{uri.Scheme}://127.0.0.1:{uri.Port}{uri.PathAndQuery}");
 
                 if (!string.IsNullOrEmpty(replayRequest.Body))
                 {

@@ -162,25 +162,44 @@ namespace GalroBex.Tests
             Assert.Contains("Tunnel Recently Started or Stopped", await response.Content.ReadAsStringAsync());
         }
 
-        [Fact]
-        public async Task CertificateInCertcacheIsServedBySniOn443()
+        /// <summary>
+        /// A self-signed certificate for the host, put in certcache where the agent looks for it.
+        /// </summary>
+        private static X509Certificate2 PutCertificate(string host)
         {
             using RSA key = RSA.Create(2048);
-            var request = new CertificateRequest("CN=sni.test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(60));
+            var request = new CertificateRequest("CN=" + host, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(60));
             Directory.CreateDirectory("certcache");
-            File.WriteAllText(Path.Combine("certcache", "zerossl_sni.test.pem"), certificate.ExportCertificatePem() + "\n" + key.ExportPkcs8PrivateKeyPem());
-            var web = await Net.StartTextAsync("hello-tls");
-            await AddAsync(Domain("sni.test", Net.Url(web.App)));
+            File.WriteAllText(Path.Combine("certcache", $"zerossl_{host}.pem"), certificate.ExportCertificatePem() + "\n" + key.ExportPkcs8PrivateKeyPem());
+            return certificate;
+        }
 
+        /// <summary>
+        /// Sends the raw request to port 443 over TLS with the host as the TLS name; returns the
+        /// certificate the agent presented and the answer.
+        /// </summary>
+        private static async Task<(X509Certificate2 Certificate, string Answer)> TlsAsync(string host, string request)
+        {
             using var tcp = new TcpClient();
             await tcp.ConnectAsync(IPAddress.Loopback, 443);
             using var tls = new SslStream(tcp.GetStream(), false, (sender, cert, chain, errors) => true);
-            await tls.AuthenticateAsClientAsync("sni.test");
+            await tls.AuthenticateAsClientAsync(host);
+            await tls.WriteAsync(Encoding.ASCII.GetBytes(request));
+            return (new X509Certificate2(tls.RemoteCertificate), await new StreamReader(tls).ReadToEndAsync());
+        }
 
-            Assert.Equal(certificate.Thumbprint, new X509Certificate2(tls.RemoteCertificate).Thumbprint);
-            await tls.WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: sni.test\r\nConnection: close\r\n\r\n"));
-            Assert.Contains("hello-tls", await new StreamReader(tls).ReadToEndAsync());
+        [Fact]
+        public async Task CertificateInCertcacheIsServedBySniOn443()
+        {
+            using var certificate = PutCertificate("sni.test");
+            var web = await Net.StartTextAsync("hello-tls");
+            await AddAsync(Domain("sni.test", Net.Url(web.App)));
+
+            var (presented, answer) = await TlsAsync("sni.test", "GET / HTTP/1.1\r\nHost: sni.test\r\nConnection: close\r\n\r\n");
+
+            Assert.Equal(certificate.Thumbprint, presented.Thumbprint);
+            Assert.Contains("hello-tls", answer);
             await web.App.StopAsync();
         }
 
@@ -198,21 +217,24 @@ namespace GalroBex.Tests
         [Fact]
         public async Task InceptorReportsRequestsAndReplayRequestSendsThemAgain()
         {
+            using var certificate = PutCertificate("inceptor.test");
             var web = await Net.StartTextAsync("hello-inceptor");
             var domain = Domain("inceptor.test", Net.Url(web.App));
+            domain.IsHttps = true;
             await AddAsync(domain);
             await Net.Command("StartIncetorService", domain.UserRelayGuidId.ToString());
             Assert.True(await Net.WaitUntil(() => GalroBex.Middleware.RequestTrackingMiddleware.trackedTunnels.ContainsKey(domain.UserRelayGuidId)));
 
-            await GetAsync("inceptor.test", "/captured?id=7");
+            await TlsAsync("inceptor.test", "POST /form?a=1 HTTP/1.1\r\nHost: inceptor.test\r\nContent-Length: 4\r\nConnection: close\r\n\r\nx=42");
             List<ReplayRequestModel> Captured() => TestHub.Received.Where(x => x.Method == "HttpInceptor")
                 .Select(x => JsonConvert.DeserializeObject<ReplayRequestModel>(x.Json)).Where(x => x.TunnelId == domain.UserRelayGuidId).ToList();
             Assert.True(await Net.WaitUntil(() => Captured().Count == 1));
-            Assert.Equal(("GET", "http://inceptor.test/captured?id=7", 200), (Captured()[0].Method, Captured()[0].Url, Captured()[0].StatusCode));
+            Assert.Equal(("POST", "https://inceptor.test/form?a=1", "x=42", 200), (Captured()[0].Method, Captured()[0].Url, Captured()[0].Body, Captured()[0].StatusCode));
 
+            // Replayed over HTTPS as captured, not to plain HTTP where the redirect would stop it.
             await Net.Command("ReplayRequest", JsonConvert.SerializeObject(Captured()[0]));
             Assert.True(await Net.WaitUntil(() => Captured().Count == 2 && web.Requests.Count == 2));
-            Assert.All(web.Requests, x => Assert.Equal("/captured?id=7", x.PathAndQuery));
+            Assert.All(web.Requests, x => Assert.Equal(("POST", "/form?a=1", "x=42"), (x.Method, x.PathAndQuery, x.Body)));
 
             await Net.Command("StopIncetorService", domain.UserRelayGuidId.ToString());
             await web.App.StopAsync();
