@@ -63,7 +63,7 @@ namespace GalroBex
 
         private async Task CreateListenerSocket()
         {
-            while (true)
+            while (!token.IsCancellationRequested)
             {
                 try
                 {
@@ -71,6 +71,8 @@ namespace GalroBex
                     {
                         clientRelayPortTemp.TunnelStatus = "Creating";
                     }
+                    // The socket of a failed bind is closed before the next try.
+                    listener?.Dispose();
 
                     if (_mainEndPont.AddressFamily == AddressFamily.InterNetworkV6)
                     {

@@ -29,6 +29,8 @@ namespace GalroBex
     public class Program
     {
         static ManualResetEvent quitEvent = new ManualResetEvent(false);
+        // Held for the whole run, so the token's mutex is not collected and released.
+        static Mutex mutex;
 
         static async Task Main(String[] args)
         {
@@ -55,7 +57,7 @@ namespace GalroBex
                     AnsiConsole.MarkupLine($"[blue]Welcome JalvoLor[/]\n\n");
                     string path = string.Empty;
 
-                    var arguments = new Dictionary<string, string>();
+                    var arguments = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
                     for (int i = 0; i < args.Length; i++)
                     {
@@ -91,8 +93,8 @@ namespace GalroBex
 
                     if (arguments.Any())
                     {
-                        // --network only lists the connections and then blocks forever. No token
-                        // is read and every other flag is ignored.
+                        // --network only lists the connections and then waits for Ctrl+C. No
+                        // token is read and every other flag is ignored.
                         if (arguments.TryGetValue("--network", out string networkFlag))
                         {
                             NetworkCheckService.CheckNetwork();
@@ -100,7 +102,8 @@ namespace GalroBex
                             Console.WriteLine($"If you want to connect using a specific internet provider, you need to specify the parameters --net followed by the network name and --ip followed by the IP address. For example: --net NetworkName --ip 192.168.1.1\r\nIf you wish to use a different internet connection for a specific tunnel, please update the tunnel settings with the appropriate --net and --ip details.");
                             Console.WriteLine(new string('-', 50));
 
-                            Thread.Sleep(-1);
+                            quitEvent.WaitOne();
+                            return;
                         }
                         else
                         {
@@ -182,7 +185,7 @@ namespace GalroBex
                         mutex_id = mutex_id.Replace(x, '_');
                     }
 
-                    var mutex = new Mutex(false, "Global\\" + mutex_id);
+                    mutex = new Mutex(false, "Global\\" + mutex_id);
 
                     // Zero timeout: this returns at once. False means another process holds the
                     // mutex for this token.

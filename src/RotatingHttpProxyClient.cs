@@ -206,7 +206,8 @@ namespace GalroBex
 
                 var typeHttp = "http";
 
-                if (rotatingSocketModel.Port == 80)
+                // A plain request comes with its first request to forward; a CONNECT comes without.
+                if (!string.IsNullOrEmpty(rotatingSocketModel.FistRequestString))
                 {
                     var request = Encoding.UTF8.GetBytes(rotatingSocketModel.FistRequestString);
                     cancelationToken = new CancellationTokenSource(timeout);

@@ -437,8 +437,7 @@ namespace GalroBex
                     return next();
                 }
 
-                context.Response.WriteAsync($@"<!DOCTYPE html><html lang=""en""><head><title>Jalvolor Warning</title><meta charset=""utf-8""><link rel=""shortcut icon"" href=""https://jalvolor.com/dashboard/assets/media/logos/favicon.ico""><link rel=""stylesheet"" href=""https://fonts.googleapis.com/css?family=Inter:300,400,500,600,700""><link href=""https://jalvolor.com/dashboard/assets/plugins/global/plugins.bundle.css"" rel=""stylesheet"" type=""text/css""><link href=""https://jalvolor.com/dashboard/assets/css/style.bundle.css"" rel=""stylesheet"" type=""text/css""></head><body id=""kt_body"" class=""app-blank bgi-size-cover bgi-position-center bgi-no-repeat""><div class=""d-flex flex-column flex-root""><style>body{{background-image:linear-gradient(to bottom right,#f33,#0c3e92)}}</style><div class=""d-flex flex-column flex-center flex-column-fluid""><div class=""d-flex flex-column flex-center text-center p-10""><div class=""card card-flush w-lg-900px py-5""><div class=""card-body py-15 py-lg-20""><div class=""mb-14""><a href=""https://jalvolor.com"" class=""""><img alt=""Logo"" src=""https://jalvolor.com/homepage/logoblue.png"" class=""h-100px""></a></div><h3 class=""fw-bolder text-gray-900 mb-5"">You are about to navigate to:</h3><h4 class=""fw-bolder text-gray-900 mb-5"">{host}</h4><div class=""fs-6 fw-semibold mb-2"">By choosing to proceed to this site, you acknowledge the following points:</div><div class=""fs-6 fw-semibold mb-10"">This website is hosted without charge via jalvolor.com You are encouraged to visit this site only if you have trust in the person who shared the link with you. Exercise caution when sharing sensitive personal or financial information, such as passwords, phone numbers, or credit card details.</div><div class=""mb-11""><a href=""https://google.com"" class=""btn btn-sm btn-danger"">Cancel</a><a href=""/Q5t8F1lK4gUTjY0kzP70D87skvcRLG7rGN8kG8wsuZU"" class=""btn btn-sm btn-primary"" style=""margin-left: 10px;"">Visit Site</a></div><div class=""fs-6 fw-semibold mb-5"">Are you the site developer? We present this page to deter misuse. Visitors to your site will encounter this page just once.</div><div class=""fs-6 fw-semibold"">To eliminate this page:</div><div class=""fs-6 fw-semibold"">Implement and transmit a<code>jalvolor-skip-warning</code>request header of any value.</div><div class=""fs-6 fw-semibold"">Alternatively, upgrade to any premium<a href=""https://jalvolor.com"" style=""padding: 8px;"">jalvolor</a>account.</div></div></div></div></div></div></body></html>");
-                return Task.CompletedTask;
+                return context.Response.WriteAsync($@"<!DOCTYPE html><html lang=""en""><head><title>Jalvolor Warning</title><meta charset=""utf-8""><link rel=""shortcut icon"" href=""https://jalvolor.com/dashboard/assets/media/logos/favicon.ico""><link rel=""stylesheet"" href=""https://fonts.googleapis.com/css?family=Inter:300,400,500,600,700""><link href=""https://jalvolor.com/dashboard/assets/plugins/global/plugins.bundle.css"" rel=""stylesheet"" type=""text/css""><link href=""https://jalvolor.com/dashboard/assets/css/style.bundle.css"" rel=""stylesheet"" type=""text/css""></head><body id=""kt_body"" class=""app-blank bgi-size-cover bgi-position-center bgi-no-repeat""><div class=""d-flex flex-column flex-root""><style>body{{background-image:linear-gradient(to bottom right,#f33,#0c3e92)}}</style><div class=""d-flex flex-column flex-center flex-column-fluid""><div class=""d-flex flex-column flex-center text-center p-10""><div class=""card card-flush w-lg-900px py-5""><div class=""card-body py-15 py-lg-20""><div class=""mb-14""><a href=""https://jalvolor.com"" class=""""><img alt=""Logo"" src=""https://jalvolor.com/homepage/logoblue.png"" class=""h-100px""></a></div><h3 class=""fw-bolder text-gray-900 mb-5"">You are about to navigate to:</h3><h4 class=""fw-bolder text-gray-900 mb-5"">{host}</h4><div class=""fs-6 fw-semibold mb-2"">By choosing to proceed to this site, you acknowledge the following points:</div><div class=""fs-6 fw-semibold mb-10"">This website is hosted without charge via jalvolor.com You are encouraged to visit this site only if you have trust in the person who shared the link with you. Exercise caution when sharing sensitive personal or financial information, such as passwords, phone numbers, or credit card details.</div><div class=""mb-11""><a href=""https://google.com"" class=""btn btn-sm btn-danger"">Cancel</a><a href=""/Q5t8F1lK4gUTjY0kzP70D87skvcRLG7rGN8kG8wsuZU"" class=""btn btn-sm btn-primary"" style=""margin-left: 10px;"">Visit Site</a></div><div class=""fs-6 fw-semibold mb-5"">Are you the site developer? We present this page to deter misuse. Visitors to your site will encounter this page just once.</div><div class=""fs-6 fw-semibold"">To eliminate this page:</div><div class=""fs-6 fw-semibold"">Implement and transmit a<code>jalvolor-skip-warning</code>request header of any value.</div><div class=""fs-6 fw-semibold"">Alternatively, upgrade to any premium<a href=""https://jalvolor.com"" style=""padding: 8px;"">jalvolor</a>account.</div></div></div></div></div></div></body></html>");
             }
             catch (Exception) { return next(); }
         }
@@ -477,16 +476,16 @@ namespace GalroBex
                             }
                             else
                             {
-                                context.Response.WriteAsync("<html><body><h1>Access Denied</h1></body></html>");
-                                return Task.CompletedTask;
+                                context.Response.StatusCode = 403;
+                                return context.Response.WriteAsync("<html><body><h1>Access Denied</h1></body></html>");
                             }
                         }
                         else
                         {
                             if (IsIPInRestriction(IPAddress.Parse(ip), ipFilter.IPAddresses))
                             {
-                                context.Response.WriteAsync("<html><body><h1>Access Denied</h1></body></html>");
-                                return Task.CompletedTask;
+                                context.Response.StatusCode = 403;
+                                return context.Response.WriteAsync("<html><body><h1>Access Denied</h1></body></html>");
                             }
                             else
                             {
@@ -496,8 +495,8 @@ namespace GalroBex
                     }
                     else
                     {
-                        context.Response.WriteAsync("<html><body><h1>Access Denied</h1></body></html>");
-                        return Task.CompletedTask;
+                        context.Response.StatusCode = 403;
+                        return context.Response.WriteAsync("<html><body><h1>Access Denied</h1></body></html>");
                     }
                 }
 

@@ -61,7 +61,7 @@ namespace GalroBex
                     }
 
                     await _server.SendAsync(reply.Buffer, reply.Buffer.Length, _remoteEndPoint);
-                    _relay.byteCount += reply.Buffer.Length;
+                    Interlocked.Add(ref _relay.byteCount, reply.Buffer.Length);
                 }
             }
             catch

@@ -87,8 +87,7 @@ namespace GalroBex
                     {
                         // The reported figure is twice the counted bytes, e.g. 500 counted reports
                         // 1000.
-                        SocketClientToWeb.Send("UpdateBandwidthUsage", JsonConvert.SerializeObject((clientRelay.UserRelayId, (byteCount * 2))));
-                        byteCount = 0;
+                        SocketClientToWeb.Send("UpdateBandwidthUsage", JsonConvert.SerializeObject((clientRelay.UserRelayId, (Interlocked.Exchange(ref byteCount, 0) * 2))));
                     }
                 }
 
@@ -129,7 +128,7 @@ namespace GalroBex
                         }
 
                         await relayClient.SendToServer(message.Buffer, relayClient.Client);
-                        byteCount += message.Buffer.Length;
+                        Interlocked.Add(ref byteCount, message.Buffer.Length);
                     }
                     catch (Exception exception)
                     {

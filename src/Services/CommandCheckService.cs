@@ -63,9 +63,11 @@ namespace GalroBex.Services
                                 // An already running relay is stopped first only when this command
                                 // is newer than that relay's start and a server port differs. A
                                 // start repeating the same ports only passes the check below.
-                                if (metaData.CommandDate > _clientRelayPort.StartedTime && (_clientRelayPort.ServerPort != rpt.Item1.ServerPort || _clientRelayPort.ServerListenerPort != rpt.Item1.ServerListenerPort))
+                                if (metaData.CommandDate > rpt.Item1.StartedTime && (_clientRelayPort.ServerPort != rpt.Item1.ServerPort || _clientRelayPort.ServerListenerPort != rpt.Item1.ServerListenerPort))
                                 {
-                                    StartJob("StopRelay", _clientRelayPort?.UserRelayId, metaData.CommandDate);
+                                    // Stopped here, before the start below is handed on, so the stop
+                                    // cannot run after the new relay has started.
+                                    signalRClient.StopRelay(_clientRelayPort?.UserRelayId, false);
                                     isCommands = true;
                                 }
                             }

@@ -68,9 +68,9 @@ namespace GalroBex.Services
         public static void SetGlobalIp(string net, string ip)
         {
             NetworkInterface? selectedNetworkInterface = NetworkInterface.GetAllNetworkInterfaces().Where(x => x.Name == net && x.OperationalStatus == OperationalStatus.Up).FirstOrDefault();
-            // The address must equal one of that interface's unicast addresses. Otherwise nothing
-            // is assigned and any earlier global values stay in place.
-            UnicastIPAddressInformation? unicastIPAddress = selectedNetworkInterface.GetIPProperties().UnicastAddresses.Where(x => IPAddress.TryParse(ip, out IPAddress? ipAddress) && ipAddress.AddressFamily == x.Address.AddressFamily && x.Address.Equals(ipAddress)).FirstOrDefault();
+            // The interface must be up and the address must equal one of its unicast addresses.
+            // Otherwise nothing is assigned and any earlier global values stay in place.
+            UnicastIPAddressInformation? unicastIPAddress = selectedNetworkInterface?.GetIPProperties().UnicastAddresses.Where(x => IPAddress.TryParse(ip, out IPAddress? ipAddress) && ipAddress.AddressFamily == x.Address.AddressFamily && x.Address.Equals(ipAddress)).FirstOrDefault();
 
             if (unicastIPAddress != null)
             {

@@ -46,7 +46,7 @@ namespace GalroBex.Services
                                 var gateway = nic.GetIPProperties().GatewayAddresses.FirstOrDefault(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
 
                                 string networkName = nic.Name;
-                                string ip = gateway.Address.ToString();
+                                string ip = gateway?.Address.ToString();
                                 string localip = unicast.Address.ToString();
                                 // ip can refer to a table by name only once that name is
                                 // registered in rt_tables.
@@ -182,7 +182,7 @@ namespace GalroBex.Services
             {
                 try
                 {
-                    var proc = new Process
+                    using var proc = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {

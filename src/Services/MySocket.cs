@@ -24,15 +24,17 @@ namespace GalroBex.Services
             {
                 if (SignalRClient.tunnelsNetwork.TryGetValue(id.Value, out var tunnelNetwork))
                 {
+                    Socket socket = null;
                     try
                     {
 
-                        var socket = new Socket(tunnelNetwork.IpEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                        socket = new Socket(tunnelNetwork.IpEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                         socket.Bind(tunnelNetwork.IpEndPoint);
                         return socket;
                     }
                     catch (Exception ex)
                     {
+                        socket?.Dispose();
                         // A bind failure re-runs device detection at most once every 2 seconds per
                         // tunnel. The socket returned this time still comes from the fallbacks
                         // below.

@@ -85,7 +85,7 @@ namespace GalroBex.Services
 
                             if (File.Exists(fileName))
                             {
-                                var certificate = X509Certificate2.CreateFromPemFile(fileName, null);
+                                using var certificate = X509Certificate2.CreateFromPemFile(fileName, null);
 
                                 if (certificate != null)
                                 {
@@ -214,7 +214,7 @@ namespace GalroBex.Services
 
                         if (File.Exists(fileName))
                         {
-                            var certificate = X509Certificate2.CreateFromPemFile(fileName, null);
+                            using var certificate = X509Certificate2.CreateFromPemFile(fileName, null);
 
                             if (certificate != null)
                             {
@@ -403,13 +403,15 @@ namespace GalroBex.Services
                     var ips = new List<System.Net.IPNetwork2>();
                     foreach (var ipn in domainConfigModel.IPAddress)
                     {
+                        // An entry that does not parse is skipped; the others still apply.
                         if (ipn.Contains('/'))
                         {
-                            ips.Add(System.Net.IPNetwork2.Parse(ipn));
+                            if (System.Net.IPNetwork2.TryParse(ipn, out var network)) ips.Add(network);
                         }
                         else
                         {
-                            ips.Add(System.Net.IPNetwork2.Parse(ipn + "/32"));
+                            // A single address: /32 for IPv4, /128 for IPv6.
+                            if (System.Net.IPNetwork2.TryParse(ipn + (ipn.Contains(':') ? "/128" : "/32"), out var network)) ips.Add(network);
                         }
                     }
 

@@ -69,6 +69,28 @@ namespace GalroBex.Tests
         }
 
         [Fact]
+        public async Task EmptyStepSettingsNeitherRepeatAnAnsweredStepNorStartTheStepsAgain()
+        {
+            var modem = await Net.StartTextAsync("{\"other\":1}");
+            var device = new UserUsbDevice { WebUrl = Net.Url(modem.App) };
+            var steps = new List<UsbDeviceHttpStep>
+            {
+                new UsbDeviceHttpStep { Id = Guid.NewGuid(), Order = 1, Method = "GET", Url = "/login", ExtractCookiesFromContent = string.Empty, RetryDelayMs = 50 },
+                new UsbDeviceHttpStep { Id = Guid.NewGuid(), Order = 2, Method = "GET", Url = "/status", ExpectedJsonPath = "$.state", ExpectedIsJsonPath = true, ExpectedValue = "ok", ExpectedGoUserPasswordStep = null, MaxRetries = 2, RetryDelayMs = 50 }
+            };
+            try
+            {
+                await new GenericHttpStepExecutor().ExecuteStepsAsync(device, steps).WaitAsync(TimeSpan.FromSeconds(10));
+
+                Assert.Equal(new[] { "/login", "/status", "/status" }, modem.Requests.Select(x => x.PathAndQuery));
+            }
+            finally
+            {
+                await modem.App.StopAsync();
+            }
+        }
+
+        [Fact]
         public async Task ToggleAirPlaneModeTurnsItOnThenOffForThatPhone()
         {
             string root = AppContext.BaseDirectory;

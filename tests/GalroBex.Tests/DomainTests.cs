@@ -118,6 +118,19 @@ namespace GalroBex.Tests
             await Net.Command("SetIpRestrictions", JsonConvert.SerializeObject(domain));
             Assert.True(await Net.WaitUntil(() => YarpService.ipRestrictions["iprule.test"].IPAddresses[0].Cidr == 8 && YarpService.ipRestrictions["iprule.test"].IPAddresses[0].Contains(IPAddress.Loopback)));
             Assert.Equal("hello-ip", await TextAsync("iprule.test"));
+
+            // An entry that does not parse leaves the others in force.
+            domain.IPAddress = new List<string> { "not-an-address", "127.0.0.1" };
+            domain.IsAllowIpRestriction = false;
+            await Net.Command("SetIpRestrictions", JsonConvert.SerializeObject(domain));
+            Assert.True(await Net.WaitUntil(() => !YarpService.ipRestrictions["iprule.test"].IsAllowIpRestriction));
+            Assert.Contains("Access Denied", await TextAsync("iprule.test"));
+
+            // A single IPv6 address blocks that address alone.
+            domain.IPAddress = new List<string> { "::2" };
+            await Net.Command("SetIpRestrictions", JsonConvert.SerializeObject(domain));
+            Assert.True(await Net.WaitUntil(() => YarpService.ipRestrictions["iprule.test"].IPAddresses[0].Cidr == 128));
+            Assert.Equal("hello-ip", await TextAsync("iprule.test", request => request.RequestUri = new Uri("http://[::1]/")));
             await web.App.StopAsync();
         }
 
@@ -243,11 +256,15 @@ namespace GalroBex.Tests
         [Fact]
         public async Task UpdateSettingFileServerWritesTheServerId()
         {
+            var earlierId = Guid.NewGuid();
             var serverId = Guid.NewGuid();
 
+            // The agent reads the id back at its start: the id saved last is the one it gets.
+            await Net.Command("UpdateSettingFileServer", JsonConvert.SerializeObject(("127.0.0.1", earlierId)));
+            Assert.True(await Net.WaitUntil(() => GalroBex.Services.Yarp.CommonService.LoadServerIdFromTextFile() == earlierId.ToString()));
             await Net.Command("UpdateSettingFileServer", JsonConvert.SerializeObject(("127.0.0.1", serverId)));
 
-            Assert.True(await Net.WaitUntil(() => File.Exists("serverId.txt") && File.ReadAllText("serverId.txt").Contains(serverId.ToString())));
+            Assert.True(await Net.WaitUntil(() => GalroBex.Services.Yarp.CommonService.LoadServerIdFromTextFile() == serverId.ToString()));
             Assert.Equal(serverId.ToString(), YarpService._serverId);
         }
 

@@ -111,6 +111,8 @@ namespace GalroBex.Tests
             try
             {
                 CommonService.SetGlobalIp(link.Name, link.Address.ToString());
+                // A link that is not there leaves the address set before in place.
+                CommonService.SetGlobalIp("no-such-link", "127.0.0.1");
                 await Net.Command("StartRelay", JsonConvert.SerializeObject(new { UserRelayId = "global-ip", UserDomainGuidId = Guid.NewGuid(), Protocol = "HttpProxy", ServerIp = "127.0.0.1", ServerListenerPort = proxyPort }));
                 Assert.True(await Net.WaitUntil(() => Net.IsListening(proxyPort)));
 
@@ -134,6 +136,26 @@ namespace GalroBex.Tests
             await hub.Clients.All.SendAsync("Command", new MetaData { CommandId = Guid.NewGuid(), Process = "AddOrUpdateDevice", Body = Encoding.UTF8.GetBytes(body), CommandDate = DateTime.Now });
 
             Assert.True(await Net.WaitUntil(() => SignalRClient.devices.TryGetValue("hub-device", out var device) && device.Gateway == "10.9.9.9"));
+        }
+
+        [Fact]
+        public async Task StartWithOtherPortsFromTheHubRestartsTheRunningRelay()
+        {
+            var hub = fixture.Server.Services.GetRequiredService<IHubContext<TestHub>>();
+            int first = Net.FreePort(), second = Net.FreePort();
+            var now = DateTime.Now;
+            Task Start(int port, DateTime date) => hub.Clients.All.SendAsync("Command", new MetaData
+            {
+                CommandId = Guid.NewGuid(), Process = "StartRelay", CommandDate = date,
+                Body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { UserRelayId = "restarted", UserDomainGuidId = Guid.NewGuid(), Protocol = "HttpProxy", ServerIp = "127.0.0.1", ServerListenerPort = port }))
+            });
+
+            await Start(first, now);
+            Assert.True(await Net.WaitUntil(() => Net.IsListening(first)));
+            await Start(second, now.AddSeconds(1));
+
+            Assert.True(await Net.WaitUntil(() => Net.IsListening(second) && !Net.IsListening(first)));
+            await Net.Command("StopRelay", "restarted");
         }
 
         [Fact]

@@ -24,6 +24,7 @@ namespace GalroBex.Services.Adb
 
                 using var process = Process.Start(psi);
                 process.StandardOutput.ReadToEndAsync();
+                process.StandardError.ReadToEndAsync();
                 await process.WaitForExitAsync();
             }
             catch

@@ -251,7 +251,7 @@ namespace GalroBex.Services.StickRequest
                             {
                                 foreach (var cookie in cookieHeaders)
                                 {
-                                    var parts = cookie.Split(';')[0].Split('=');
+                                    var parts = cookie.Split(';')[0].Split('=', 2);
                                     if (parts.Length == 2)
                                     {
                                         _globalCookies[parts[0].Trim()] = parts[1].Trim();
@@ -329,7 +329,7 @@ namespace GalroBex.Services.StickRequest
                             }
                         }
 
-                        if (step.ExtractCookiesFromContent is not null)
+                        if (!string.IsNullOrEmpty(step.ExtractCookiesFromContent))
                         {
                             var cookieConfigs = JsonConvert.DeserializeObject<Dictionary<string, string>>(step.ExtractCookiesFromContent);
                             foreach (var cookieConfig in cookieConfigs)
@@ -358,7 +358,7 @@ namespace GalroBex.Services.StickRequest
                                     JToken token = JToken.Parse(responseContent).SelectToken(step.ExpectedJsonPath);
                                     var actual = token?.ToString();
                                     isValid = actual == step.ExpectedValue;
-                                    if (!isValid && actual == step.ExpectedGoUserPasswordStep)
+                                    if (!isValid && !string.IsNullOrEmpty(step.ExpectedGoUserPasswordStep) && actual == step.ExpectedGoUserPasswordStep)
                                     {
                                         dateTimeTimeout = DateTime.MinValue;
                                         await ExecuteStepsAsync(device, steps);
@@ -373,7 +373,7 @@ namespace GalroBex.Services.StickRequest
                                         var element = xml.Descendants(step.ExpectedJsonPath).FirstOrDefault();
                                         var actual = element?.Value;
                                         isValid = actual == step.ExpectedValue;
-                                        if (!isValid && actual == step.ExpectedGoUserPasswordStep)
+                                        if (!isValid && !string.IsNullOrEmpty(step.ExpectedGoUserPasswordStep) && actual == step.ExpectedGoUserPasswordStep)
                                         {
                                             dateTimeTimeout = DateTime.MinValue;
                                             await ExecuteStepsAsync(device, steps);

@@ -1,11 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 namespace GalroBex.Services.StickRequest
 {
     public static class SessionCache
     {
-        private static readonly Dictionary<string, SessionData> _sessions = new();
+        private static readonly ConcurrentDictionary<string, SessionData> _sessions = new();
 
         public static bool TryGetSession(string key, out SessionData session)
         {
@@ -14,7 +15,7 @@ namespace GalroBex.Services.StickRequest
                 if (session.ExpiresAt > DateTime.UtcNow)
                     return true;
 
-                _sessions.Remove(key);
+                _sessions.TryRemove(key, out _);
             }
             session = null;
             return false;

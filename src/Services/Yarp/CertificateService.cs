@@ -24,7 +24,7 @@ namespace GalroBex.Services.Yarp
                 }
                 try
                 {
-                    var certificate = X509Certificate2.CreateFromPemFile(Path.Combine("certcache", $"zerossl_{domain}" + ".pem"), null);
+                    using var certificate = X509Certificate2.CreateFromPemFile(Path.Combine("certcache", $"zerossl_{domain}" + ".pem"), null);
                     // Re-importing through PFX export gives a certificate whose key is stored with
                     // MachineKeySet|PersistKeySet, which the TLS handshake can use; the PEM-loaded
                     // certificate is not handed to the handshake directly.
@@ -40,7 +40,7 @@ namespace GalroBex.Services.Yarp
                 }
                 catch (Exception)
                 {
-                    var certificate = X509Certificate2.CreateFromPemFile(Path.Combine("certcache", $"cert.pem_{domain}" + ".pem"), null);
+                    using var certificate = X509Certificate2.CreateFromPemFile(Path.Combine("certcache", $"cert.pem_{domain}" + ".pem"), null);
                     var handshakeCert = new X509Certificate2(certificate.Export(X509ContentType.Pfx), (string?)null,
                     X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
 

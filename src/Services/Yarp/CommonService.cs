@@ -9,8 +9,8 @@ namespace GalroBex.Services.Yarp
     public class CommonService
     {
         /// <summary>
-        /// Fire-and-forget write. The text is appended, not overwritten, so repeated saves add
-        /// lines and the loader reads back only the first one.
+        /// Fire-and-forget write. The file is overwritten, so the loader reads back the id saved
+        /// last.
         /// </summary>
         public static void SaveServerIdToTextFile(string serverId)
         {
@@ -21,7 +21,7 @@ namespace GalroBex.Services.Yarp
                 // Metin dosyasına yazma işlemi
                 try
                 {
-                    using (StreamWriter writer = new StreamWriter(filePath, true, Encoding.UTF8))
+                    using (StreamWriter writer = new StreamWriter(filePath, false, Encoding.UTF8))
                     {
                         writer.WriteLine(serverId);
                     }
